@@ -117,13 +117,13 @@ namespace LansaRia
             {
                 // Frame 0 is logMsg itself and frame 1 is its caller. The prefix stays empty
                 // unless there are at least two frames.
-                StackFrame[] frames = new StackTrace().GetFrames();
+                StackFrame[] frames = new StackTrace(true).GetFrames();
                 string msg = "";
                 if (frames.Length >= 1)
                 {
                     // File name and line numbers appear only when debug symbols are present;
                     // otherwise they come back null or 0.
-                    msg = (frames.Length > 1) ? frames[0].GetFileName() + "(" + frames[1].GetFileLineNumber() + ") :" + frames[1].GetMethod().Name : "";
+                    msg = (frames.Length > 1) ? frames[1].GetFileName() + "(" + frames[1].GetFileLineNumber() + ") :" + frames[1].GetMethod().Name : "";
                 }
                 //获取精确的时间  UTC到本地时间的转换 
                 DateTime time = DateTime.Now.ToLocalTime();
@@ -382,9 +382,8 @@ namespace LansaRia
         /// </summary>
         public void createPushStreamName()
         {
-            // Returns without change only when the current name is null; an empty name is still
-            // replaced.
-            if(pushStreamName == null)
+            // Keeps a name that is set; only a null or empty name is replaced.
+            if(!string.IsNullOrEmpty(pushStreamName))
             {
                 return;
             }

@@ -96,7 +96,7 @@ namespace LansaRia
                 }
                 catch (Exception E)
                 {
-                    DataCenter.logMsg(" 异常 updateMemberStreamInfo /uid={0},streamName={1},streamid={2},bPresenter={3},bMute={4}.=>{5}",
+                    DataCenter.logMsg(" 异常 updateMemberStreamInfo /uid={0},streamName={1},streamid={2},bMute={3}.=>{4}",
                         uid, streamName, streamid,bMute, E.ToString());
                 }
                 finally
@@ -118,7 +118,7 @@ namespace LansaRia
                 }
                 catch (Exception E)
                 {
-                    DataCenter.logMsg(" 异常 updateMemberStreamInfo /uid={0},streamName={1},streamid={2},bPresenter={3},bMute={4}.=>{5}",
+                    DataCenter.logMsg(" 异常 updateMemberStreamInfo /uid={0},streamName={1},streamid={2},bMute={3}.=>{4}",
                         uid, streamName, streamid, bMute, E.ToString());
                 }
                 finally
@@ -142,7 +142,7 @@ namespace LansaRia
             }
             catch (Exception E)
             {
-                DataCenter.logMsg(" 异常 updateMemberStreamInfo /uid={0},streamName={1},streamid={2},bMute={3}.=>{4}",
+                DataCenter.logMsg(" 异常 updateMemberStreamInfo /uid={0},streamName={1},streamid={2}.=>{3}",
                     uid, streamName, streamid, E.ToString());
             }
             finally
@@ -442,12 +442,12 @@ namespace LansaRia
 
                     if (state)
                     {//设置为活动才更新禁麦状态和音量
-                        // For this client's own presenter stream, only input mute applies. state
-                        // is true here, so this always unmutes capture.
+                        // For this client's own presenter stream, only input mute applies: the
+                        // member's bMute decides whether capture is muted.
                         if (_MemberStreamInfo[uid].isPresenter && (uid == App.dataCenter.EvrParam.lUid))
                         {
                             //主播本身的流状态静音只能控制用户采集数据是否送往下层
-                            App.dataCenter.mediaEngineProxy.SetInputMute(!state);
+                            App.dataCenter.mediaEngineProxy.SetInputMute(_MemberStreamInfo[uid].streamInfo.bMute);
                         }
                         else
                         {

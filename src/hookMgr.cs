@@ -1,0 +1,9 @@
+namespace LansaRia
+{
+    /// <summary>
+    /// 鼠标钩子管理类
+    /// </summary>
+    public class hookMgr
+    {
+    }
+}

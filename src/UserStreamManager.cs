@@ -66,7 +66,8 @@ namespace LansaRia
             // still-running worker keep looping.
             if (bThreadActive)
                 return;
-            
+            bThreadActive = true;
+
             System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback
             (
                ( state) =>
@@ -79,10 +80,6 @@ namespace LansaRia
                    {
                        try
                        {
-                           // Set inside the loop, so a call arriving before the first sleep ends
-                           // can still queue a second worker.
-                           bThreadActive = true;
-
                            // The event is signaled while the stream is silent. A timeout therefore
                            // means the stream is active, and the loop just polls again.
                            if (!streamStateEvent.WaitOne(500))
@@ -200,8 +197,7 @@ namespace LansaRia
         /// <returns></returns>
         public bool IsUserIsActive(int timeOut = 5)
         {
-            Monitor.Enter(lockDataObj);
-
+            // The wait takes no lock: SetUserIsActive must be able to set the event meanwhile.
             try
             {
                 if (timeOut == -1)
@@ -217,10 +213,6 @@ namespace LansaRia
             {
                 DataCenter.logMsg(" 异常 IsUserIsActive /uid={0},nick={1},bPresenter={2}.=>{3}",
                     this._lUid, this._nick, this._bPresenter, E.ToString());
-            }
-            finally
-            {
-                Monitor.Exit(lockDataObj);
             }
             return false;
         }

@@ -315,13 +315,14 @@ namespace LansaRia
         /// <returns></returns>
         public bool isUserStreamActive(Int64 uid, int timeOut = 5)
         {
+            UserStreamMamager member = null;
             Monitor.Enter(lockDataObj);
 
             try
             {
                 if (_MemberStreamInfo.ContainsKey(uid))
                 {
-                    return _MemberStreamInfo[uid].IsUserIsActive(timeOut);
+                    member = _MemberStreamInfo[uid];
                 }
             }
             catch (Exception E)
@@ -334,7 +335,9 @@ namespace LansaRia
                 Monitor.Exit(lockDataObj);
             }
 
-            return false;
+            // Waits outside the lock, so the stream-state notification can mark the member
+            // inactive meanwhile.
+            return member != null && member.IsUserIsActive(timeOut);
         }
         /// <summary>
         /// 取得用户保活标志

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using HYMediaEngine;
 using ZENTERIXLocalTaf;
 using Xunit;
@@ -78,7 +80,7 @@ namespace LansaRia.Tests
         }
 
         [Fact]
-        public void keepAliveSubscribesSilentStreamAgain()
+        public async Task keepAliveSubscribesSilentStreamAgain()
         {
             UsersMamager userMgr = TestApp.start().userMgr;
             try
@@ -87,7 +89,12 @@ namespace LansaRia.Tests
                 userMgr.subscritStream(new List<UserStreamInfo>() { userMgr.getStreamInfoByUid(501) });
                 Assert.Equal(1, MediaEngine.joinedTimes("alive"));
 
-                MediaEngine.streamSilent("alive");
+                // A check with no timeout waits while the stream plays and ends when it goes silent.
+                Task<bool> active = Task.Factory.StartNew(() => userMgr.isUserStreamActive(501, -1), TaskCreationOptions.LongRunning);
+                await Task.Delay(200);
+                Assert.False(active.IsCompleted);
+                await Task.Run(() => MediaEngine.streamSilent("alive")).WaitAsync(TimeSpan.FromSeconds(10));
+                Assert.False(await active.WaitAsync(TimeSpan.FromSeconds(10)));
                 Assert.False(userMgr.isUserStreamActive(501));
                 Assert.True(TestApp.waitFor(() => MediaEngine.joinedTimes("alive") == 2));
             }

@@ -32,7 +32,7 @@ namespace LansaRia
         {
             try
             {
-                UserStreamMamager member;
+                UserStreamManager member;
                 if (App.dataCenter.userMgr.getAllUserStreamInfo().TryGetValue(uid, out member))
                 {
                     member.StreamState = state;

@@ -86,7 +86,7 @@ namespace LansaRia
         /// <summary>
         /// 维护当前在房间的所有主播和观众的相关信息。所有的信息都是以信息包中的下发为主,这是全局变量
         /// </summary>
-        public UsersMamager userMgr = new UsersMamager();
+        public UsersManager userMgr = new UsersManager();
 
         /// <summary>
         /// 鼠标钩子管理类

@@ -33,7 +33,7 @@ namespace LansaRia
     /// <summary>
     /// 用户流管理类-备用
     /// </summary>
-    public class UserStreamMamager
+    public class UserStreamManager
     {
         #region 外部接口函数
 
@@ -174,7 +174,7 @@ namespace LansaRia
         private int tryTickCount = 1500;//第一次尝试时间
         private int tryMaxTickCount = 8000;//最长尝试时间，时间越长，此参数值可以更大。未验证：时间长了会不会有其它问题
 
-        public UserStreamMamager(Int64 uid, string nick, Boolean bPresenter, bool bMute)
+        public UserStreamManager(Int64 uid, string nick, Boolean bPresenter, bool bMute)
         {
             this._lUid = uid;
             this._nick = nick;

@@ -22,7 +22,7 @@ namespace LansaRia.Tests
             return dataCenter.pushStreamName;
         }
 
-        private static void addSubscribed(UsersMamager userMgr, long uid, string streamName, bool bMute)
+        private static void addSubscribed(UsersManager userMgr, long uid, string streamName, bool bMute)
         {
             userMgr.addUser(uid, streamName, false, bMute);
             userMgr.updateMemberStreamInfo(uid, streamName, 0);
@@ -32,7 +32,7 @@ namespace LansaRia.Tests
         public void pushStreamPublishesOwnStreamOnceSdkIsReady()
         {
             DataCenter dataCenter = TestApp.start();
-            UsersMamager userMgr = dataCenter.userMgr;
+            UsersManager userMgr = dataCenter.userMgr;
             try
             {
                 Assert.True(dataCenter.bSdkInitOk);
@@ -61,7 +61,7 @@ namespace LansaRia.Tests
         [Fact]
         public void subscritStreamJoinsListedStreamsAndAppliesMute()
         {
-            UsersMamager userMgr = TestApp.start().userMgr;
+            UsersManager userMgr = TestApp.start().userMgr;
             try
             {
                 addSubscribed(userMgr, 201, "sub-a", true);
@@ -82,7 +82,7 @@ namespace LansaRia.Tests
         [Fact]
         public async Task keepAliveSubscribesSilentStreamAgain()
         {
-            UsersMamager userMgr = TestApp.start().userMgr;
+            UsersManager userMgr = TestApp.start().userMgr;
             try
             {
                 addSubscribed(userMgr, 501, "alive", false);
@@ -108,7 +108,7 @@ namespace LansaRia.Tests
         public void stopStreamClosesOwnMicAndLeavesOthersStream()
         {
             DataCenter dataCenter = TestApp.start();
-            UsersMamager userMgr = dataCenter.userMgr;
+            UsersManager userMgr = dataCenter.userMgr;
             try
             {
                 addOwnPresenter(dataCenter, false);

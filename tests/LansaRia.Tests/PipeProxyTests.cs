@@ -12,7 +12,7 @@ namespace LansaRia.Tests
         [Fact]
         public async Task memberVolumeReachesBusinessProcess()
         {
-            UsersMamager userMgr = TestApp.start().userMgr;
+            UsersManager userMgr = TestApp.start().userMgr;
             try
             {
                 userMgr.addUser(301, "v", false, false);

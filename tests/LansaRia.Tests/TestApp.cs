@@ -39,7 +39,7 @@ namespace LansaRia.Tests
             App.startArgs = new StartArgs() { lUid = 100, iHyAudioClientType = clientType, sPipeName = pipeName };
 
             DataCenter dataCenter = (DataCenter)RuntimeHelpers.GetUninitializedObject(typeof(DataCenter));
-            dataCenter.userMgr = new UsersMamager();
+            dataCenter.userMgr = new UsersManager();
             dataCenter.EvrParam = new InitAudioEvr();
             dataCenter.pushStreamName = "";
             App.dataCenter = dataCenter;

@@ -2,12 +2,12 @@ using Xunit;
 
 namespace LansaRia.Tests
 {
-    public class UsersMamagerTests
+    public class UsersManagerTests
     {
         [Fact]
         public void registryAddsAndUpdatesMembersByUidAndByStreamName()
         {
-            UsersMamager userMgr = TestApp.start().userMgr;
+            UsersManager userMgr = TestApp.start().userMgr;
             try
             {
                 userMgr.addUser(1, "a", false, false);

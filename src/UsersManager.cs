@@ -8,7 +8,7 @@ namespace LansaRia
     /// <summary>
     /// 用户的流管理类
     /// </summary>
-    public class UsersMamager
+    public class UsersManager
     {
         #region 外部接口函数
 
@@ -26,7 +26,7 @@ namespace LansaRia
             {
                 if (!_MemberStreamInfo.ContainsKey(uid))
                 {
-                    _MemberStreamInfo[uid] = new UserStreamMamager(uid, nick, bPresenter, bMute);
+                    _MemberStreamInfo[uid] = new UserStreamManager(uid, nick, bPresenter, bMute);
                     
                 }
             }
@@ -86,7 +86,7 @@ namespace LansaRia
 
                 try
                 {
-                    foreach (KeyValuePair<Int64, UserStreamMamager> de in _MemberStreamInfo)
+                    foreach (KeyValuePair<Int64, UserStreamManager> de in _MemberStreamInfo)
                     {
                         if (de.Value.streamInfo.streamName == streamName || de.Value.streamInfo.streamId == streamid)
                         {
@@ -191,7 +191,7 @@ namespace LansaRia
 
             try
             {
-                foreach (KeyValuePair<Int64, UserStreamMamager> de in _MemberStreamInfo)
+                foreach (KeyValuePair<Int64, UserStreamManager> de in _MemberStreamInfo)
                 {
                     if (!de.Value.isPresenter)
                     {//普通用户
@@ -221,7 +221,7 @@ namespace LansaRia
         /// 取得所有用户流的信息类
         /// </summary>
         /// <returns></returns>
-        public Dictionary<Int64, UserStreamMamager> getAllUserStreamInfo()
+        public Dictionary<Int64, UserStreamManager> getAllUserStreamInfo()
         {
             Monitor.Enter(lockDataObj);
 
@@ -252,7 +252,7 @@ namespace LansaRia
 
             try
             {
-                foreach (KeyValuePair<Int64, UserStreamMamager> de in _MemberStreamInfo)
+                foreach (KeyValuePair<Int64, UserStreamManager> de in _MemberStreamInfo)
                 {
                     if (((String)(de.Value.streamInfo.streamName) == streamName))
                     {
@@ -285,7 +285,7 @@ namespace LansaRia
 
             try
             {
-                foreach (KeyValuePair<Int64, UserStreamMamager> de in _MemberStreamInfo)
+                foreach (KeyValuePair<Int64, UserStreamManager> de in _MemberStreamInfo)
                 {
                     if (((Int64)(de.Value.streamInfo.streamId) == streamId))
                     {
@@ -315,7 +315,7 @@ namespace LansaRia
         /// <returns></returns>
         public bool isUserStreamActive(Int64 uid, int timeOut = 5)
         {
-            UserStreamMamager member = null;
+            UserStreamManager member = null;
             Monitor.Enter(lockDataObj);
 
             try
@@ -666,6 +666,6 @@ namespace LansaRia
         /// <summary>
         /// 存储当前的流信息管理
         /// </summary>
-        public Dictionary<Int64, UserStreamMamager> _MemberStreamInfo = new Dictionary<Int64, UserStreamMamager>();
+        public Dictionary<Int64, UserStreamManager> _MemberStreamInfo = new Dictionary<Int64, UserStreamManager>();
     }
 }

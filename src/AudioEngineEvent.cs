@@ -28,7 +28,7 @@ namespace LansaRia
         /// <summary>
         /// 记录用户的音流状态
         /// </summary>
-        public void udpateUidAudioStreamState(Int64 uid, string streamName, AudioStreamState state)
+        public void updateUidAudioStreamState(Int64 uid, string streamName, AudioStreamState state)
         {
             try
             {
@@ -40,7 +40,7 @@ namespace LansaRia
             }
             catch (Exception E)
             {
-                DataCenter.logMsg(" 异常 udpateUidAudioStreamState /uid={0},streamName={1},state={2}  =>{3}",
+                DataCenter.logMsg(" 异常 updateUidAudioStreamState /uid={0},streamName={1},state={2}  =>{3}",
                     uid, streamName, state, E.ToString());
             }
         }

@@ -47,7 +47,7 @@ namespace LansaRia
         /// 拉流
         /// </summary>
         /// <param name="sInfo"></param>
-        public void subscritStream(List<UserStreamInfo> sInfo)
+        public void subscribeStream(List<UserStreamInfo> sInfo)
         {
             foreach (UserStreamInfo info in sInfo)
             {
@@ -57,7 +57,7 @@ namespace LansaRia
                 }
                 catch (Exception E)
                 {
-                    DataCenter.logMsg(" 异常 subscritStream /uid={0},streamName={1}  =>{2}", info.lUid, info.streamName, E.ToString());
+                    DataCenter.logMsg(" 异常 subscribeStream /uid={0},streamName={1}  =>{2}", info.lUid, info.streamName, E.ToString());
                 }
             }
         }

@@ -114,7 +114,7 @@ namespace LansaRia
 
                                    DataCenter.logMsg(" 拉观众流状态异常，重新拉流，{0}({1}),{2}", this._nick, this._lUid, streamInfo.streamName);
                                    
-                                   App.dataCenter.business.subscritStream(info);
+                                   App.dataCenter.business.subscribeStream(info);
                                    for (int i = 0; i < tryTickCount; i += 100)
                                    {
                                        //新版本，收到状态通知时会修改streamStateEvent
@@ -247,7 +247,7 @@ namespace LansaRia
                 }
 
                 DataCenter.logMsg("设置用户流状态是否在活动状态，{0}({1}),state={2}", _nick, _lUid, state);
-                App.dataCenter.mediaEngineEvent.udpateUidAudioStreamState(this._lUid, streamInfo.streamName, state?AudioStreamState.StreamPlaying:AudioStreamState.StreamStoped);
+                App.dataCenter.mediaEngineEvent.updateUidAudioStreamState(this._lUid, streamInfo.streamName, state?AudioStreamState.StreamPlaying:AudioStreamState.StreamStoped);
             }
             catch (Exception E)
             {
@@ -343,7 +343,7 @@ namespace LansaRia
                 else
                 {
                     DataCenter.logMsg("停止拉观众流：{0}({1}),{2}", _nick, _lUid, streamInfo.streamName);
-                    //stop subscritStream
+                    //stop subscribeStream
                     App.dataCenter.mediaEngineProxy.leaveVideoStream(streamInfo.streamName);
                 }
             }

@@ -277,7 +277,7 @@ namespace LansaRia
         /// </summary>
         /// <param name="uid"></param>
         /// <param name="bActive"></param>
-        public void setStreamInfoByStreamId(Int64 streamId, bool bActive)
+        public void setStreamActiveByStreamId(Int64 streamId, bool bActive)
         {
             // Only the first member with this id is changed. An unassigned id of 0 can match a
             // member whose stream is not yet known.
@@ -511,10 +511,10 @@ namespace LansaRia
         /// 拉流
         /// </summary>
         /// <param name="streamName"></param>
-        public void subscritStream(List<UserStreamInfo> sInfo)
+        public void subscribeStream(List<UserStreamInfo> sInfo)
         {
             string sNick = ""; //日志调试使用
-            string streanName = ""; //日志调试使用
+            string streamName = ""; //日志调试使用
             List<UserStreamInfo> lstInfo = new List<UserStreamInfo>();
             Monitor.Enter(lockDataObj);
             try
@@ -524,7 +524,7 @@ namespace LansaRia
                     // The nick and name lists grow with every entry, so each "already managed" log
                     // line shows all entries seen so far.
                     sNick += info.nick + ",";
-                    streanName += info.streamName + ",";
+                    streamName += info.streamName + ",";
 
                     // Entries for uids not in the manager are still subscribed, but no keep-alive
                     // worker starts for them.
@@ -535,7 +535,7 @@ namespace LansaRia
                     else
                     {
                         DataCenter.logMsg(" 用户已在流管理中，不需要再添加。bSdkInitOk ={0},sNick={1},streamName={2}",
-                            App.dataCenter.bSdkInitOk, sNick, streanName);
+                            App.dataCenter.bSdkInitOk, sNick, streamName);
 
                         if (_MemberStreamInfo[info.lUid].streamInfo.bMute != info.bMute)
                         {
@@ -547,7 +547,7 @@ namespace LansaRia
                 if (lstInfo.Count > 0)
                 {
                     DataCenter.logMsg(" 准备拉流。bSdkInitOk ={0},sNick={1},streamName={2}",
-                    App.dataCenter.bSdkInitOk, sNick, streanName);
+                    App.dataCenter.bSdkInitOk, sNick, streamName);
 
                     if (App.dataCenter.bSdkInitOk)
                     {
@@ -560,7 +560,7 @@ namespace LansaRia
                                 _MemberStreamInfo[info.lUid].startKeepLiving();
                             }
                         }
-                        App.dataCenter.business.subscritStream(lstInfo);
+                        App.dataCenter.business.subscribeStream(lstInfo);
                     }
                 }
             }

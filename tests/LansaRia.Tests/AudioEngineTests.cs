@@ -59,14 +59,14 @@ namespace LansaRia.Tests
         }
 
         [Fact]
-        public void subscritStreamJoinsListedStreamsAndAppliesMute()
+        public void subscribeStreamJoinsListedStreamsAndAppliesMute()
         {
             UsersManager userMgr = TestApp.start().userMgr;
             try
             {
                 addSubscribed(userMgr, 201, "sub-a", true);
                 addSubscribed(userMgr, 202, "sub-b", false);
-                userMgr.subscritStream(new List<UserStreamInfo>() { userMgr.getStreamInfoByUid(201), userMgr.getStreamInfoByUid(202) });
+                userMgr.subscribeStream(new List<UserStreamInfo>() { userMgr.getStreamInfoByUid(201), userMgr.getStreamInfoByUid(202) });
 
                 Assert.True(MediaEngine.isJoined("sub-a"));
                 Assert.True(MediaEngine.isJoined("sub-b"));
@@ -86,7 +86,7 @@ namespace LansaRia.Tests
             try
             {
                 addSubscribed(userMgr, 501, "alive", false);
-                userMgr.subscritStream(new List<UserStreamInfo>() { userMgr.getStreamInfoByUid(501) });
+                userMgr.subscribeStream(new List<UserStreamInfo>() { userMgr.getStreamInfoByUid(501) });
                 Assert.Equal(1, MediaEngine.joinedTimes("alive"));
 
                 // A check with no timeout waits while the stream plays and ends when it goes silent.
@@ -114,7 +114,7 @@ namespace LansaRia.Tests
                 addOwnPresenter(dataCenter, false);
                 userMgr.pushStream();
                 addSubscribed(userMgr, 401, "other", false);
-                userMgr.subscritStream(new List<UserStreamInfo>() { userMgr.getStreamInfoByUid(401) });
+                userMgr.subscribeStream(new List<UserStreamInfo>() { userMgr.getStreamInfoByUid(401) });
 
                 userMgr.stopStream(401);
                 Assert.False(MediaEngine.isJoined("other"));

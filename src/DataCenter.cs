@@ -257,27 +257,17 @@ namespace LansaRia
             _hyMediaEngineProxy = new HYMediaEngineProxy();
 
 
-            _mediaEngineEvent = new AudioEngineEvent()
-            {
-            };
+            _mediaEngineEvent = new AudioEngineEvent();
             _mediaEngineEvent.init();
 
             _hkMgr = new hookMgr();
 
-            _business = new BusinessAction()
-            {
-            };
+            _business = new BusinessAction();
             _business.init();
-            _pipeProxy = new LansaRia.Func.PipeProxy()
-            {
-            };
+            _pipeProxy = new LansaRia.Func.PipeProxy();
 
-            _pipeBusinessEvent = new PipeBusinessEvent()
-            {
-            };
-            _pipeServerPushEvent = new PipeServerPushEvent()
-            {
-            };
+            _pipeBusinessEvent = new PipeBusinessEvent();
+            _pipeServerPushEvent = new PipeServerPushEvent();
             // Connects through the property, which returns the _pipeProxy field set just above.
             pipeProxy.Connect();
             logMsg("===================初始化完成==========================");

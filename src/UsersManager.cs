@@ -254,9 +254,9 @@ namespace LansaRia
             {
                 foreach (KeyValuePair<Int64, UserStreamManager> de in _MemberStreamInfo)
                 {
-                    if (((String)(de.Value.streamInfo.streamName) == streamName))
+                    if (de.Value.streamInfo.streamName == streamName)
                     {
-                        SetUserIsActive((Int64)de.Key, bActive);
+                        SetUserIsActive(de.Key, bActive);
 
                         break;
                     }
@@ -287,7 +287,7 @@ namespace LansaRia
             {
                 foreach (KeyValuePair<Int64, UserStreamManager> de in _MemberStreamInfo)
                 {
-                    if (((Int64)(de.Value.streamInfo.streamId) == streamId))
+                    if (de.Value.streamInfo.streamId == streamId)
                     {
                         SetUserIsActive(de.Key, bActive);
 
